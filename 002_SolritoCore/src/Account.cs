@@ -80,16 +80,16 @@ public sealed class Credits
     /// overall Left when that value is missing. If both are missing the result is also null, which
     /// Check treats as Unlimited.
     /// </summary>
-    public int? LeftFor(ToolMode mode) => Unlimited ? null : (mode == ToolMode.Scanner ? ByTool?.Scan : ByTool?.Rewrite) ?? Left;
+    public int? LeftFor(ToolMode mode) => Unlimited ? null : (mode == ToolMode.Detector ? ByTool?.Scan : ByTool?.Rewrite) ?? Left;
     public int RateFor(ToolMode mode)
     {
         var value = 0;
         // value stays 0 if the dictionary is null (the call is skipped) or the key is absent
         // (TryGetValue sets the out value to 0).
-        WordsPerCredit?.TryGetValue(mode == ToolMode.Scanner ? "scan" : "rewrite", out value);
+        WordsPerCredit?.TryGetValue(mode == ToolMode.Detector ? "scan" : "rewrite", out value);
         // A missing or non-positive rate falls back to 100 words per credit for scanning and 10
         // for rewriting.
-        return value > 0 ? value : mode == ToolMode.Scanner ? 100 : 10;
+        return value > 0 ? value : mode == ToolMode.Detector ? 100 : 10;
     }
     /// <summary>
     /// Rounds up, with the rate clamped to at least 1. For example, 250 words at 100 per credit
@@ -106,12 +106,12 @@ public sealed class Credits
         if (mine <= 0) return new(CreditState.NoneLeft, need, mine);
         if (need <= 0) return new(CreditState.Left, 0, mine);
         // For example, rewriting 45 words at 10 per credit needs 5 credits; with 4 left the result
-        // is Short, with 5 it is Enough.
-        return new(need <= mine ? CreditState.Enough : CreditState.Short, need, mine);
+        // is Needs, with 5 it is Uses.
+        return new(need <= mine ? CreditState.Uses : CreditState.Needs, need, mine);
     }
 }
 public readonly record struct CreditCheck(CreditState State, int Need, int Mine)
-{ public bool Short => State is CreditState.NoneLeft or CreditState.Short; }
+{ public bool Short => State is CreditState.NoneLeft or CreditState.Needs; }
 public sealed class Assessment
 {
     [JsonPropertyName("score")] public double? Score { get; set; }

@@ -108,5 +108,13 @@ public sealed class ApiClient
         catch(ApiException error)when(error.Status==401&&authenticated)
         {if(generation==mine)Clear();throw;}
     }
+    /// <summary>Starts a job; the same Key sent again names the same job. Unset fields are left out.</summary>
+    public Task<JobResult> Submit(PendingJob job)
+    {
+        var body=new JsonObject{["text"]=job.Document.Text,["document"]=JsonSerializer.SerializeToNode(job.Document,Json.Options),["language"]=job.Language};
+        if(job.StyleRevision!=null)body["style_revision"]=job.StyleRevision;
+        if(job.TranslationTarget is{}target)body["translation_target"]=target.Code();
+        return Request<JobResult>("/"+job.Mode.Endpoint(),HttpMethod.Post,body,job.Key);
+    }
 }
 public sealed class EmptyResponse{public EmptyResponse(){}}

@@ -547,7 +547,7 @@ namespace Solrito.Core
       if (profile == null)
       {
         StyleRevision = "";
-        Pane = SettingsPane.Style;
+        Pane = SettingsPane.MyStyle;
         ShowSettings?.Invoke();
         Notify();
         return;

@@ -119,15 +119,15 @@ public static partial class WordCount
     /// </summary>
     public static int Style(string text) => StyleWord().Count(text);
     /// <summary>
-    /// Every mode other than Scanner uses the whitespace count.
+    /// Every mode other than Detector uses the whitespace count.
     /// </summary>
-    public static int For(ToolMode mode, string text) => mode == ToolMode.Scanner ? Detector(text) : Humanizer(text);
+    public static int For(ToolMode mode, string text) => mode == ToolMode.Detector ? Detector(text) : Humanizer(text);
 }
 
 public static class ToolModes
 {
-    public static string Endpoint(this ToolMode mode) => mode == ToolMode.Scanner ? "analyze" : "rewrite";
-    public static string Title(this ToolMode mode) => mode == ToolMode.Scanner ? "AI Detector" : "Humanizer";
+    public static string Endpoint(this ToolMode mode) => mode == ToolMode.Detector ? "analyze" : "rewrite";
+    public static string Title(this ToolMode mode) => mode == ToolMode.Detector ? "AI Detector" : "Humanizer";
     /// <summary>
     /// Every language other than En maps to "uk".
     /// </summary>

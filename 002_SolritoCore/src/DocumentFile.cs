@@ -14,9 +14,9 @@ using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 using UglyToad.PdfPig;
 // OpenXML and MigraDoc share several type names.
 using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
@@ -28,8 +28,8 @@ using Hyperlink = DocumentFormat.OpenXml.Wordprocessing.Hyperlink;
 using Shading = DocumentFormat.OpenXml.Wordprocessing.Shading;
 using Underline = DocumentFormat.OpenXml.Wordprocessing.Underline;
 using OutlineLevel = DocumentFormat.OpenXml.Wordprocessing.OutlineLevel;
-using Color = MigraDoc.DocumentObjectModel.Color;
-using Unit = MigraDoc.DocumentObjectModel.Unit;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using Unit = MigraDocCore.DocumentObjectModel.Unit;
 
 namespace Solrito.Core;
 
@@ -422,7 +422,7 @@ public static partial class DocumentFile
             throw DocumentFileException.Empty;
         }
         // Any format other than Word produces PDF.
-        return format == ExportFormat.Word ? WriteDocx(document) : WritePdf(document);
+        return format == ExportFormat.Docx ? WriteDocx(document) : WritePdf(document);
     }
 
     /// <summary>Word output uses paragraph styles, so headings appear in its navigation pane.</summary>
@@ -644,6 +644,8 @@ public static partial class DocumentFile
     /// </summary>
     sealed class FontFiles : IFontResolver
     {
+        public string DefaultFontName => "Solrito";
+
         public FontResolverInfo ResolveTypeface(string family, bool bold, bool italic)
             => new("solrito" + ((bold ? 1 : 0) + (italic ? 2 : 0)));
 
@@ -660,7 +662,7 @@ public static partial class DocumentFile
         // The resolver is process-wide and assigned only when none is installed, so one registered
         // earlier elsewhere is kept instead of FontFiles.
         GlobalFontSettings.FontResolver ??= new FontFiles();
-        var document = new MigraDoc.DocumentObjectModel.Document();
+        var document = new MigraDocCore.DocumentObjectModel.Document();
         // Normal carries the defaults every paragraph inherits: 11 pt text, 8 pt after each
         // paragraph and 1.2 line spacing.
         var normal = document.Styles["Normal"];
@@ -733,7 +735,7 @@ public static partial class DocumentFile
                         : paragraph.AddFormattedText(lines[i]);
                     if (run.Bold == true) text.Bold = true;
                     if (run.Italic == true) text.Italic = true;
-                    if (run.Underline == true) text.Underline = MigraDoc.DocumentObjectModel.Underline.Single;
+                    if (run.Underline == true) text.Underline = MigraDocCore.DocumentObjectModel.Underline.Single;
                     // MigraDoc parses 0xAARRGGBB, so the ff prefix makes the #rrggbb colour fully
                     // opaque.
                     if (run.Color is not null) text.Color = Color.Parse("0xff" + run.Color[1..]);

@@ -21,7 +21,7 @@ public enum SelectionAction { Detect, Humanize, TranslateEn, TranslateUk }
 public enum TranslationLanguage { En, Uk }
 
 /// <summary>The sections of the settings view.</summary>
-public enum SettingsPane { General, Account, Style, Privacy, About }
+public enum SettingsPane { General, Account, MyStyle, Privacy, About }
 
 public enum ExportFormat { Docx, Pdf }
 

@@ -65,10 +65,10 @@ public sealed record HumanizationStep(string Title,WorkStepState State)
         // Ready needs a completed result that belongs to the pending job, or no pending job at
         // all; a completed result with a different Id does not count.
         var ready=(pending == null || (pending.Id != null && pending.Id == result?.Id)) && (result?.Completed ?? false);
-        // With pending Id "a" and no result, the steps are Completed, Current and Pending.
+        // With pending Id "a" and no result, the steps are Complete, Active and Waiting.
         var submitted=pending?.Id != null || ready;
-        return [new("Text received",submitted ? WorkStepState.Completed:WorkStepState.Current),
-                new("Humanizing and checking",ready ? WorkStepState.Completed:submitted ? WorkStepState.Current:WorkStepState.Pending),
-                new("Result ready",ready ? WorkStepState.Completed:WorkStepState.Pending)];
+        return [new("Text received",submitted ? WorkStepState.Complete:WorkStepState.Active),
+                new("Humanizing and checking",ready ? WorkStepState.Complete:submitted ? WorkStepState.Active:WorkStepState.Waiting),
+                new("Result ready",ready ? WorkStepState.Complete:WorkStepState.Waiting)];
     }
 }
