@@ -20,7 +20,8 @@ public sealed class ApiException:Exception
 }
 public sealed class ApiClient
 {
-    public static readonly Uri Base=new("https://solrito.com");
+    // SOLRITO_SITE points the app at another site, such as the stand-in on this machine.
+    public static readonly Uri Base=new(Environment.GetEnvironmentVariable("SOLRITO_SITE") is{Length:>0}site?site:"https://solrito.com");
     const string Prefix="/api/desktop/v1";
     const string TokenName="session";
     readonly HttpClient http;

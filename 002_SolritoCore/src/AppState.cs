@@ -693,6 +693,38 @@ namespace Solrito.Core
     }
 
     /// <summary>
+    /// Takes text selected in another app into the action's mode, refused as ImportFile refuses.
+    /// The draft in view is kept as Choose keeps it, and the source stays recorded for write-back.
+    /// </summary>
+    public bool ImportSelection(string text, SelectionAction action, SelectionSource source)
+    {
+      if (!AppIncluded) { ShowPlanNotice(); return false; }
+      if (Account is null || Pending != null || Busy || Capturing) return false;
+      WillShowEditor?.Invoke();
+      documents[Key(Mode)] = Input;
+      Mode = action.Mode();
+      // The humanizer actions say whether, and into which language, the text is translated.
+      if (Mode == ToolMode.Humanizer)
+      {
+        if (action.Target() is { } target) TranslationTarget = target;
+        TranslationEnabled = action.Target() != null;
+      }
+      SetInput(new RichDocument(DocumentFile.Normalized(text)));
+      SelectionSource = source;
+      Language = "auto";
+      Result = null;
+      Error = null;
+      Status = "";
+      CapturePreview = null;
+      ShowOriginal = true;
+      Expanded = true;
+      Resize?.Invoke();
+      SaveSoon();
+      Notify();
+      return true;
+    }
+
+    /// <summary>
     /// A DocumentFileException shows its own message; any other failure gets a generic one.
     /// </summary>
     public void Export(ExportFormat format, string path)

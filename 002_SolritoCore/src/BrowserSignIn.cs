@@ -40,7 +40,7 @@ public sealed class BrowserSignIn(ApiClient api, Action<Uri> openBrowser, string
         Cancel();
         var verifier = Random(); var state = Random();
         var challenge = Url(SHA256.HashData(Encoding.UTF8.GetBytes(verifier)));
-        var flow = await client.Request<Flow>("/auth/requests", HttpMethod.Post, new JsonObject { ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["state"] = state, ["device_name"] = device });
+        var flow = await client.Request<Flow>("/auth/requests", HttpMethod.Post, new JsonObject { ["code_challenge"] = challenge, ["code_challenge_method"] = "S256", ["state"] = state, ["device_name"] = device }, authenticated: false);
         if(!Uri.TryCreate(flow.AuthorizationUrl, UriKind.Absolute, out var authUrl) || authUrl.Scheme != ApiClient.Base.Scheme || authUrl.Host != ApiClient.Base.Host || authUrl.Port != ApiClient.Base.Port || !authUrl.AbsolutePath.StartsWith("/desktop/authorize/", StringComparison.Ordinal)) throw new ApiException(0, "Invalid sign-in response.");
         // Asynchronous continuations keep the caller of Handle from running the rest of SignIn
         // inline.
@@ -53,6 +53,6 @@ public sealed class BrowserSignIn(ApiClient api, Action<Uri> openBrowser, string
         // Requires exactly one state value matching the sent one, compared in constant time, and
         // exactly one code.
         if(q.GetValues("state") is not [var cs] || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(cs), Encoding.UTF8.GetBytes(state)) || q.GetValues("code") is not [var code]) throw new ApiException(401, "Sign-in cancelled.");
-        client.Store(await client.Request<TokenSet>("/auth/token", HttpMethod.Post, new JsonObject { ["grant_type"] = "authorization_code", ["code"] = code, ["code_verifier"] = verifier }));
+        client.Store(await client.Request<TokenSet>("/auth/token", HttpMethod.Post, new JsonObject { ["grant_type"] = "authorization_code", ["code"] = code, ["code_verifier"] = verifier }, authenticated: false));
     }
 }

@@ -659,9 +659,10 @@ public static partial class DocumentFile
 
     static byte[] WritePdf(RichDocument source)
     {
-        // The resolver is process-wide and assigned only when none is installed, so one registered
-        // earlier elsewhere is kept instead of FontFiles.
-        GlobalFontSettings.FontResolver ??= new FontFiles();
+        // The resolver is process-wide. FontFiles takes the place of PdfSharpCore's own default, and
+        // one registered earlier elsewhere is kept instead of FontFiles.
+        if (GlobalFontSettings.FontResolver is null or PdfSharpCore.Utils.FontResolver)
+            GlobalFontSettings.FontResolver = new FontFiles();
         var document = new MigraDocCore.DocumentObjectModel.Document();
         // Normal carries the defaults every paragraph inherits: 11 pt text, 8 pt after each
         // paragraph and 1.2 line spacing.
@@ -742,7 +743,8 @@ public static partial class DocumentFile
                 }
             }
         }
-        var renderer = new PdfDocumentRenderer { Document = document };
+        // Unicode encoding, so text beyond Latin-1 such as Cyrillic keeps its letters.
+        var renderer = new PdfDocumentRenderer(true) { Document = document };
         // Rendering lays out the MigraDoc model into a PdfSharp document before saving; false
         // leaves the stream open so ToArray can read it.
         renderer.RenderDocument();

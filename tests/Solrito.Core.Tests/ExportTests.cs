@@ -1,0 +1,33 @@
+using Solrito.Core;
+
+namespace Solrito.Core.Tests;
+
+public class ExportTests
+{
+    static RichDocument Sample()
+    {
+        var bold = new RichBlock(new RichRun("Plain words and "), new RichRun("bold words") { Bold = true }, new RichRun("."));
+        var ukrainian = new RichBlock(new RichRun("Привіт, світе! Це український абзац."));
+        var item = new RichBlock(new RichRun("A list item")) { Type = "li", List = "ul", Depth = 0 };
+        return new RichDocument { Blocks = [bold, ukrainian, item] };
+    }
+
+    [Fact]
+    public void PdfKeepsEnglishAndUkrainianText()
+    {
+        var fonts = "/usr/share/fonts/truetype/dejavu/DejaVuSans";
+        DocumentFile.PdfFonts = [fonts + ".ttf", fonts + "-Bold.ttf", fonts + "-Oblique.ttf", fonts + "-BoldOblique.ttf"];
+        var (read, _) = DocumentFile.Read(DocumentFile.Write(Sample(), ExportFormat.Pdf), "pdf");
+        // PDF text comes back line by line, with the list marker before the item.
+        Assert.Equal(SelectionSource.Canonical(Sample().Text.Replace("A list", "• A list")), SelectionSource.Canonical(read!.Text));
+    }
+
+    [Fact]
+    public void DocxKeepsFormatting()
+    {
+        var (read, _) = DocumentFile.Read(DocumentFile.Write(Sample(), ExportFormat.Docx), "docx");
+        Assert.Equal(Sample().Text, read!.Text);
+        Assert.Equal(true, read.Blocks[0].Runs.Single(r => r.Text == "bold words").Bold);
+        Assert.Equal(("li", "ul"), (read.Blocks[2].Type, read.Blocks[2].List));
+    }
+}
