@@ -122,7 +122,7 @@ internal sealed class EditorWindow : Window
                 state.ImportFile(paths[0]);
         };
         // What the user types is theirs alone. It never comes from the model.
-        (RichEditor, ToolMode)[] editors = [(detector, ToolMode.Detect), (humanizer, ToolMode.Humanize)];
+        (RichEditor, ToolMode)[] editors = [(detector, ToolMode.Detector), (humanizer, ToolMode.Humanizer)];
         foreach (var (editor, mode) in editors)
         {
             editor.FileDrop = state.ImportFile;
@@ -145,8 +145,8 @@ internal sealed class EditorWindow : Window
         {
             // After an undo reset both editors are reloaded: the active mode's editor gets the
             // input and the other is emptied, so switching modes never shows stale text.
-            detector.Load(state.Mode == ToolMode.Detect ? state.Input : new RichDocument(""), true);
-            humanizer.Load(state.Mode == ToolMode.Humanize ? state.Input : new RichDocument(""), true);
+            detector.Load(state.Mode == ToolMode.Detector ? state.Input : new RichDocument(""), true);
+            humanizer.Load(state.Mode == ToolMode.Humanizer ? state.Input : new RichDocument(""), true);
         };
         // Every state change goes through Queue instead of refreshing directly.
         state.Changed += Queue;
@@ -162,7 +162,7 @@ internal sealed class EditorWindow : Window
     }
 
     // The text of whichever tool is on screen.
-    private RichEditor Current => state.Mode != ToolMode.Detect ? humanizer : detector;
+    private RichEditor Current => state.Mode != ToolMode.Detector ? humanizer : detector;
     private static bool CanDrop(DragEventArgs e) => e.Data.GetDataPresent(DataFormats.FileDrop);
 
     // Called when the app already has the document: leave the caret ready for
@@ -251,7 +251,7 @@ internal sealed class EditorWindow : Window
         // holds them.
         if (screen != "editor") Detach();
         // The menu belongs to the screen that created it.
-        if (optionsMenu is { IsOpen: true } && (screen != "editor" || state.Mode != ToolMode.Humanize || state.Pending != null))
+        if (optionsMenu is { IsOpen: true } && (screen != "editor" || state.Mode != ToolMode.Humanizer || state.Pending != null))
             optionsMenu.IsOpen = false;
         // The review object's identity hash goes into the key, so two different capture reviews
         // never share a screen key.
@@ -457,7 +457,7 @@ internal sealed class EditorWindow : Window
             var showOriginal = state.ShowOriginal || !state.HasRewrite;
             // Humanize jobs dim the page under a step overlay, while detect jobs get the inline
             // card instead.
-            var translating = state.Busy && state.Pending?.Mode == ToolMode.Humanize;
+            var translating = state.Busy && state.Pending?.Mode == ToolMode.Humanizer;
             title.Text = L10n.Tr(state.Mode.Title());
             // The key includes idle, so the language menu is rebuilt, enabled or disabled, each
             // time a job starts or ends.
@@ -496,11 +496,11 @@ internal sealed class EditorWindow : Window
             });
             var count = state.WordCountNow;
             // The hint appears in Detect mode for 1 to 49 words; 0 words, or 50 and more, hide it.
-            hint.Set(state.Mode == ToolMode.Detect && count > 0 && count < 50 ? "h" : null, () =>
+            hint.Set(state.Mode == ToolMode.Detector && count > 0 && count < 50 ? "h" : null, () =>
                 Ui.Row(7, Ui.Symbol("\uE946", 13, "Muted"),
                     Ui.Muted(L10n.Tr("Add more text — from 50 words the estimate is more reliable."), 12)));
-            Ui.Show(detector, state.Mode == ToolMode.Detect);
-            Ui.Show(humanizer, state.Mode == ToolMode.Humanize);
+            Ui.Show(detector, state.Mode == ToolMode.Detector);
+            Ui.Show(humanizer, state.Mode == ToolMode.Humanizer);
             Ui.Show(writing, showOriginal);
             Ui.Show(draft, !showOriginal);
             if (!showOriginal)
@@ -536,7 +536,7 @@ internal sealed class EditorWindow : Window
                 () => Progress());
             // Detect jobs show a card with the activity title and status instead of dimming the
             // page, and the card is keyed by status.
-            inline.Set(state.Busy && state.Pending?.Mode == ToolMode.Detect ? "i" + state.Status : null, () =>
+            inline.Set(state.Busy && state.Pending?.Mode == ToolMode.Detector ? "i" + state.Status : null, () =>
                 Ui.Card(Ui.Spread(
                     Ui.Row(12, Ui.Spinner(18, "Ink"), Ui.Column(3,
                         Ui.Text(L10n.Tr(AppState.ActivityTitle(state.Activity)), 13, "Ink", FontWeights.SemiBold),
@@ -650,7 +650,7 @@ internal sealed class EditorWindow : Window
             };
             // A fixed cell, so the titles stay put as the glyph changes.
             var row = Ui.Row(12, new Border { Child = glyph, Width = 24, Height = 24 },
-                Ui.Text(L10n.Tr(step.Title), 13, step.State == WorkStepState.Pending ? "Muted" : "Ink",
+                Ui.Text(L10n.Tr(step.Title), 13, step.State == WorkStepState.Waiting ? "Muted" : "Ink",
                     step.State == WorkStepState.Active ? FontWeights.SemiBold : FontWeights.Normal));
             // The first row has no top margin and each later row gets 17 pixels.
             row.Margin = new Thickness(0, steps.Children.Count == 0 ? 0 : 17, 0, 0);
@@ -682,7 +682,7 @@ internal sealed class EditorWindow : Window
     private UIElement Actions()
     {
         var idle = state.Pending == null;
-        var detect = state.Mode == ToolMode.Detect;
+        var detect = state.Mode == ToolMode.Detector;
         // LastChildFill lets the status text take whatever width the options button leaves.
         var left = new DockPanel { LastChildFill = true };
         // Options exist only in Humanize mode. While a job is pending they are disabled, not
@@ -720,7 +720,7 @@ internal sealed class EditorWindow : Window
             // The other mode may produce meaningfully different results, so it
             // is offered here for the displayed document.
             var otherTool = Ui.Id(Ui.Button(L10n.Tr(detect ? "Humanize" : "Analyze"), () =>
-                state.RunDisplayed(detect ? ToolMode.Humanize : ToolMode.Detect)), "Other");
+                state.RunDisplayed(detect ? ToolMode.Humanizer : ToolMode.Detector)), "Other");
             // Running the other tool also needs displayed text and no capture in progress.
             otherTool.IsEnabled = !state.Busy && !state.Capturing && !state.DisplayedDocument.IsEmpty;
             var run = Ui.Id(Ui.Button(L10n.Tr(detect ? "Analyze" : state.HasRewrite ? "Humanize again" : "Humanize"), () => state.Run(), true), "Run");

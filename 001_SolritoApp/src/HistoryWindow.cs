@@ -135,7 +135,7 @@ internal sealed class HistoryWindow : Window
         // The hint lies over the box as a placeholder; with hit testing off, clicks reach the text
         // box underneath.
         hint.IsHitTestVisible = false;
-        Show(hint, query.Length == 0);
+        Ui.Show(hint, query.Length == 0);
         var box = new Grid();
         box.Children.Add(search);
         box.Children.Add(hint);
@@ -145,7 +145,7 @@ internal sealed class HistoryWindow : Window
         clearBox.Children.Add(icon);
         // Clearing sets the text to empty, which raises TextChanged, so the query update goes
         // through the handler below.
-        var erase = Show(Plain(Symbol("\uE711", 10, "Muted"), L10n.Tr("Clear search"), () => search.Text = "", 24, true), query.Length > 0);
+        var erase = Ui.Show(Plain(Symbol("\uE711", 10, "Muted"), L10n.Tr("Clear search"), () => search.Text = "", 24, true), query.Length > 0);
         DockPanel.SetDock(erase, Dock.Right);
         clearBox.Children.Add(erase);
         clearBox.Children.Add(box);
@@ -154,8 +154,8 @@ internal sealed class HistoryWindow : Window
         search.TextChanged += (_, _) =>
         {
             query = search.Text;
-            Show(hint, query.Length == 0);
-            Show(erase, query.Length > 0);
+            Ui.Show(hint, query.Length == 0);
+            Ui.Show(erase, query.Length > 0);
             Refresh();
         };
         var searchBox = Card(clearBox, 0, "Surface", 9, "Line");

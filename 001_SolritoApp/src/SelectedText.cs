@@ -181,6 +181,27 @@ internal static partial class SelectedText
         }
     }
 
+    /// <summary>
+    /// A snapshot of every format on the clipboard, for Restore; null when it holds nothing or
+    /// cannot be read, so Restore then clears it.
+    /// </summary>
+    private static System.Windows.DataObject? ClipboardCopy()
+    {
+        try
+        {
+            if (System.Windows.Clipboard.GetDataObject() is not { } current) return null;
+            var copy = new System.Windows.DataObject();
+            foreach (var format in current.GetFormats(false))
+            {
+                // A format that its owner fails to render is left out of the snapshot.
+                try { if (current.GetData(format, false) is { } data) copy.SetData(format, data, false); }
+                catch (COMException) { }
+            }
+            return copy.GetFormats(false).Length > 0 ? copy : null;
+        }
+        catch (COMException) { return null; }
+    }
+
     private static void Restore(System.Windows.DataObject? saved)
     {
         try

@@ -634,8 +634,8 @@ sealed class SettingsWindow : Window
         : state.Update is { } release ? L10n.Tr("A new version is available:") + " " + release.Version
         : L10n.Tr(state.UpdateLookup switch
         {
-            UpdateOutcome.UpToDate => "Solrito is up to date.",
-            UpdateOutcome.Failed => "Could not check for updates. Check your connection and try again.",
+            UpdateOutcome.Current => "Solrito is up to date.",
+            UpdateOutcome.Unreachable => "Could not check for updates. Check your connection and try again.",
             _ => "Check whether a newer version is available.",
         });
 

@@ -688,7 +688,7 @@ internal sealed class Shell
     private void ExportFile(ExportFormat format)
     {
         // Any format other than Word exports as PDF.
-        var (name, extension) = format == ExportFormat.Word ? ("Word", "docx") : ("PDF", "pdf");
+        var (name, extension) = format == ExportFormat.Docx ? ("Word", "docx") : ("PDF", "pdf");
         var saver = new Microsoft.Win32.SaveFileDialog
         {
             FileName = "Solrito." + extension, Filter = $"{name}|*.{extension}", DefaultExt = extension,
@@ -772,11 +772,11 @@ internal sealed class Shell
             AutomationProperties.SetAutomationId(item, "Action" + action);
             menu.Items.Add(item);
         }
-        Add(L10n.Tr("Analyze"), SelectionAction.Analyze, true);
+        Add(L10n.Tr("Analyze"), SelectionAction.Detect, true);
         Add(L10n.Tr("Humanize"), SelectionAction.Humanize, true);
         menu.Items.Add(new Separator { Margin = new Thickness(8, 4, 8, 4), Background = (System.Windows.Media.Brush)Application.Current.Resources["Line"] });
-        Add($"{L10n.Tr("Humanize")} → English", SelectionAction.TranslateEnglish, false);
-        Add($"{L10n.Tr("Humanize")} → Українська", SelectionAction.TranslateUkrainian, false);
+        Add($"{L10n.Tr("Humanize")} → English", SelectionAction.TranslateEn, false);
+        Add($"{L10n.Tr("Humanize")} → Українська", SelectionAction.TranslateUk, false);
         // Closing is posted at Background priority so a clicked item's handler has recorded its
         // choice before the result is set. No click leaves chosen null.
         menu.Closed += (_, _) => holder.Dispatcher.BeginInvoke(DispatcherPriority.Background, () => { holder.Close(); done.TrySetResult(chosen); });

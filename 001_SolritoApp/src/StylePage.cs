@@ -236,7 +236,7 @@ sealed partial class StylePage(AppState state)
             // Approval is offered only in "review", and "ready" opens the rewrite tool. Other
             // states get no primary action, only Delete.
             var action = p.State == "review" ? Ui.Id(Ui.Button(L10n.Tr("This sounds like me"), () => Do(() => go.ApproveStyle(p), "Your style is ready. Select it in the Humanizer."), true), "ApproveStyle")
-                : p.State == "ready" ? Ui.Button(L10n.Tr("Open Humanizer"), () => go.Choose(ToolMode.Rewrite), true) : null;
+                : p.State == "ready" ? Ui.Button(L10n.Tr("Open Humanizer"), () => go.Choose(ToolMode.Humanizer), true) : null;
             if (action != null)
             {
                 actions.Children.Add(action);
@@ -430,6 +430,27 @@ sealed partial class StylePage(AppState state)
         {
             AddFiles(dialog.FileNames);
         }
+    }
+
+    /// <summary>
+    /// Adds each TXT or Markdown file under its file name and skips other kinds. A refusal from Add,
+    /// or a file that cannot be read, becomes the notice while the other files are still added.
+    /// </summary>
+    void AddFiles(string[] paths)
+    {
+        notice = "";
+        foreach (var path in paths.Where(p => DocumentFile.Kind(p) is "txt" or "text" or "md" or "markdown"))
+        {
+            try
+            {
+                Add(DocumentFile.Normalized(File.ReadAllText(path)), Path.GetFileName(path));
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                notice = DocumentFileException.Unreadable.Message;
+            }
+        }
+        Redraw();
     }
 
     async Task Create()
