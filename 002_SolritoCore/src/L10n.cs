@@ -60,8 +60,8 @@ public static class L10n
     public static string Day(long unix)
     {
         var date = DateTimeOffset.FromUnixTimeSeconds(unix).UtcDateTime;
-        // the long date without the day of the week
-        var pattern = Culture.DateTimeFormat.LongDatePattern.Replace("dddd", "").Trim(' ', ',', '.');
+        // the long date without the day of the week; a closing dot, as in Ukrainian "р.", stays
+        var pattern = Culture.DateTimeFormat.LongDatePattern.Replace("dddd", "").TrimStart(' ', ',', '.').TrimEnd();
         // Example: the en-US pattern "dddd, MMMM d, yyyy" becomes "MMMM d, yyyy"; the final trim
         // removes separators left at the ends of the result.
         return date.ToString(pattern, Culture).Trim(' ', ',');
