@@ -186,6 +186,9 @@ internal sealed class HistoryWindow : Window
             panel.Children.Add(Empty("Sign in to view your history", "History is kept separately for each Solrito account.", "\uE77B", action));
             return panel;
         }
+        // The slots outlive the layout, so they leave the old one before the new one takes them.
+        if (list.Parent is Border old) old.Child = null;
+        (detail.Parent as Panel)?.Children.Remove(detail);
         var details = new Grid();
         details.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) });
         details.ColumnDefinitions.Add(new ColumnDefinition());

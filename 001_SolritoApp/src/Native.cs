@@ -37,10 +37,12 @@ internal static class Native
     [StructLayout(LayoutKind.Sequential)]
     private struct MONITORINFO { public int cbSize; public RECT rcMonitor, rcWork; public uint dwFlags; }
 
-    // A keyboard INPUT; the two trailing fields pad it to the size of the union's largest member,
-    // MOUSEINPUT, which SendInput checks.
+    // A keyboard INPUT. The union sits at the pointer's alignment, and the two trailing fields pad
+    // it to the size of its largest member, MOUSEINPUT, which SendInput checks.
     [StructLayout(LayoutKind.Sequential)]
-    private struct INPUT { public uint type; public ushort wVk, wScan; public uint dwFlags, time; public IntPtr dwExtraInfo; public uint pad1, pad2; }
+    private struct KEYBDINPUT { public ushort wVk, wScan; public uint dwFlags, time; public IntPtr dwExtraInfo; }
+    [StructLayout(LayoutKind.Sequential)]
+    private struct INPUT { public uint type; public KEYBDINPUT ki; public uint pad1, pad2; }
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
@@ -123,7 +125,7 @@ internal static class Native
     /// <summary>Presses and releases Ctrl with the key, as Ctrl+C or Ctrl+V.</summary>
     public static void Chord(ushort key)
     {
-        INPUT Key(ushort vk, uint flags) => new() { type = INPUT_KEYBOARD, wVk = vk, dwFlags = flags };
+        INPUT Key(ushort vk, uint flags) => new() { type = INPUT_KEYBOARD, ki = new() { wVk = vk, dwFlags = flags } };
         var inputs = new[] { Key(VK_CONTROL, 0), Key(key, 0), Key(key, KEYEVENTF_KEYUP), Key(VK_CONTROL, KEYEVENTF_KEYUP) };
         SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
     }

@@ -83,6 +83,6 @@ internal static class Program
             Directory.CreateDirectory(Prefs.Folder);
             File.AppendAllText(Path.Combine(Prefs.Folder, "Solrito.log"), $"{DateTimeOffset.Now:O} {error}{Environment.NewLine}");
         }
-        catch (IOException) { }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { }
     }
 }

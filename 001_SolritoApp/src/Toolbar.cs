@@ -118,6 +118,8 @@ internal sealed class Toolbar : Window
         var button = Ui.Id(Ui.Plain(label == null ? icon : Ui.Row(6, icon, Ui.Text(L10n.Tr(label), 12, "Ink", FontWeights.Medium, false)), name, action,
             (ToolbarMetrics.Height - 2 * ToolbarMetrics.Inset) * ToolbarMetrics.Scale, true), id);
         button.Width = ToolbarMetrics.Tools[index] * ToolbarMetrics.Scale;
+        // A focusable button would take the focus, and so the activation, from the open panel.
+        button.Focusable = false;
         if (active) Ui.Res(button, BackgroundProperty, "SoftAccent");
         return button;
     }
