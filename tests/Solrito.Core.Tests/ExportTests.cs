@@ -12,11 +12,17 @@ public class ExportTests
         return new RichDocument { Blocks = [bold, ukrainian, item] };
     }
 
-    [Fact]
-    public void PdfKeepsEnglishAndUkrainianText()
+    /// <summary>Debian's DejaVu Sans in its four styles, which .ci/run installs.</summary>
+    internal static void UseDejaVu()
     {
         var fonts = "/usr/share/fonts/truetype/dejavu/DejaVuSans";
         DocumentFile.PdfFonts = [fonts + ".ttf", fonts + "-Bold.ttf", fonts + "-Oblique.ttf", fonts + "-BoldOblique.ttf"];
+    }
+
+    [Fact]
+    public void PdfKeepsEnglishAndUkrainianText()
+    {
+        UseDejaVu();
         var (read, _) = DocumentFile.Read(DocumentFile.Write(Sample(), ExportFormat.Pdf), "pdf");
         // PDF text comes back line by line, with the list marker before the item.
         Assert.Equal(SelectionSource.Canonical(Sample().Text.Replace("A list", "• A list")), SelectionSource.Canonical(read!.Text));

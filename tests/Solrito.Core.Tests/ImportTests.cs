@@ -10,8 +10,7 @@ public class ImportTests
     {
         await using var site = await StandIn.Start();
         var state = await site.SignedIn();
-        var fonts = "/usr/share/fonts/truetype/dejavu/DejaVuSans";
-        DocumentFile.PdfFonts = [fonts + ".ttf", fonts + "-Bold.ttf", fonts + "-Oblique.ttf", fonts + "-BoldOblique.ttf"];
+        ExportTests.UseDejaVu();
         var rich = new RichDocument([new RichBlock(new RichRun("Plain and "), new RichRun("bold") { Bold = true }), new RichBlock(new RichRun("Привіт, світе!"))]);
         var files = new (string Name, byte[] Data, bool Bold)[]
         {
