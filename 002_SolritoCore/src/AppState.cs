@@ -706,8 +706,9 @@ namespace Solrito.Core
       // The humanizer actions say whether, and into which language, the text is translated.
       if (Mode == ToolMode.Humanizer)
       {
-        if (action.Target() is { } target) TranslationTarget = target;
-        TranslationEnabled = action.Target() != null;
+        var target = action.Target();
+        if (target is { } language) TranslationTarget = language;
+        TranslationEnabled = target != null;
       }
       SetInput(new RichDocument(DocumentFile.Normalized(text)));
       SelectionSource = source;
