@@ -717,6 +717,7 @@ namespace Solrito.Core
       Error = null;
       Status = "";
       CapturePreview = null;
+      CaptureReview = null;
       ShowOriginal = true;
       Expanded = true;
       Resize?.Invoke();

@@ -62,8 +62,10 @@ public class ImportTests
             (SelectionAction.Humanize, ToolMode.Humanizer, false, TranslationLanguage.En),
         })
         {
+            // A capture under review gives way to the imported text.
+            state.ReviewCapture([0x89, 0x50, 0x4E, 0x47]);
             Assert.True(state.ImportSelection(source.Text, action, source));
-            Assert.Equal((mode, translating, target, source), (state.Mode, state.TranslationEnabled, state.TranslationTarget, state.SelectionSource));
+            Assert.Equal((mode, translating, target, source, null), (state.Mode, state.TranslationEnabled, state.TranslationTarget, state.SelectionSource, state.CaptureReview));
         }
         RichDocument? written = null;
         state.ReplaceSelection = (_, document) => { written = document; return Task.CompletedTask; };
