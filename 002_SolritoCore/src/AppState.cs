@@ -661,20 +661,7 @@ namespace Solrito.Core
         var (document, image) = DocumentFile.Read(path);
         WillShowEditor?.Invoke();
         if (document != null)
-        {
-          SetInput(document);
-          Language = "auto";
-          CapturePreview = null;
-          CaptureReview = null;
-          SelectionSource = null;
-          Result = null;
-          ShowOriginal = true;
-          Error = null;
-          Status = "";
-          Expanded = true;
-          Resize?.Invoke();
-          SaveSoon();
-        }
+          TakeIn(document, null);
         else
         {
           Error = null;
@@ -710,20 +697,29 @@ namespace Solrito.Core
         if (target is { } language) TranslationTarget = language;
         TranslationEnabled = target != null;
       }
-      SetInput(new RichDocument(DocumentFile.Normalized(text)));
-      SelectionSource = source;
+      TakeIn(new RichDocument(DocumentFile.Normalized(text)), source);
+      Notify();
+      return true;
+    }
+
+    /// <summary>
+    /// Puts a document taken in from a file or a selection into the editor in place of any capture
+    /// or result; source records the selection for write-back, or is null for a file.
+    /// </summary>
+    private void TakeIn(RichDocument document, SelectionSource? source)
+    {
+      SetInput(document);
       Language = "auto";
-      Result = null;
-      Error = null;
-      Status = "";
       CapturePreview = null;
       CaptureReview = null;
+      SelectionSource = source;
+      Result = null;
       ShowOriginal = true;
+      Error = null;
+      Status = "";
       Expanded = true;
       Resize?.Invoke();
       SaveSoon();
-      Notify();
-      return true;
     }
 
     /// <summary>
