@@ -120,10 +120,10 @@ internal sealed class HistoryWindow : Window
         // The list key covers filter, selection, query and the ordered entry ids, since the rows
         // show all of them.
         list.Set(filter + "|" + selection + "|" + query + "|" + string.Join(',', entries.Select(e => e.Id)), () => Rows(entries));
-        // With nothing chosen, the key carries the history count and whether a check is pending,
-        // the two inputs Nothing reads. Otherwise it is the entry id with the view and copied
-        // flags.
-        detail.Set(chosen == null ? "empty" + state.History.Count + (state.Pending == null) : chosen.Id + showOriginal + copied, () => chosen == null ? Nothing() : Detail(chosen));
+        // With nothing chosen, the key carries the history count and whether a check is pending
+        // or a capture running, the inputs Nothing reads. Otherwise it is the entry id with the
+        // view and copied flags.
+        detail.Set(chosen == null ? "empty" + state.History.Count + (state.Pending == null) + state.Capturing : chosen.Id + showOriginal + copied, () => chosen == null ? Nothing() : Detail(chosen));
     }
 
     UIElement Build()

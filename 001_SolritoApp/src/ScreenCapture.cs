@@ -149,9 +149,11 @@ internal static class ScreenCapture
             var rectangle = new Int32Rect(
                 (int)Math.Clamp(selection.X * ratio, 0, bounds.Width - 1),
                 (int)Math.Clamp(selection.Y * (bounds.Height / canvas.ActualHeight), 0, bounds.Height - 1),
-                (int)(selection.Width * ratio), (int)(selection.Height * (bounds.Height / canvas.ActualHeight)));
-            // X and Y are already clamped into the bitmap, and these lines trim the width and
-            // height so the crop never runs past the right or bottom edge.
+                (int)(selection.Width * ratio + Math.Min(0, selection.X * ratio)),
+                (int)(selection.Height * (bounds.Height / canvas.ActualHeight) + Math.Min(0, selection.Y * (bounds.Height / canvas.ActualHeight))));
+            // X and Y are already clamped into the bitmap, and the width and height above lose the
+            // part dragged past the left or top edge; these lines trim them so the crop never runs
+            // past the right or bottom edge.
             rectangle.Width = Math.Min(rectangle.Width, bounds.Width - rectangle.X);
             rectangle.Height = Math.Min(rectangle.Height, bounds.Height - rectangle.Y);
             // A selection narrower or shorter than 8 pixels is dropped. The hint is shown again
@@ -186,7 +188,7 @@ internal static class ScreenCapture
             var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
             // Pixel dimensions are checked before any pixels are decoded, and the product is taken
             // as long so that two large uint sizes cannot overflow.
-            if ((long)decoder.PixelWidth * decoder.PixelHeight > 48_000_000) throw new Solrito.Core.UserMessageException("Use a PNG or JPEG image up to 12 megapixels.");
+            if ((long)decoder.PixelWidth * decoder.PixelHeight > MaximumPixels) throw new Solrito.Core.UserMessageException("Use a PNG or JPEG image up to 12 megapixels.");
             var longestSide = Math.Max(decoder.PixelWidth, decoder.PixelHeight);
             // When the shorter side is under 1200 pixels the image is doubled, but never past
             // MaxImageDimension on its longest side. For example, 800x600 becomes 1600x1200 if

@@ -276,6 +276,12 @@ internal static partial class SelectedText
         for (var held = 0; held < 40 && Native.ModifiersDown; held++)
             await Task.Delay(20);
 
+        // Modifiers still held, or focus moved during the wait, end the replacement before the
+        // paste and put the user's clipboard back; held modifiers are reported like a failed
+        // clipboard write.
+        if (Native.ModifiersDown) { Restore(saved); throw SelectionException.SelectionChanged; }
+        if (Native.GetForegroundWindow() != source.Window) { Restore(saved); throw SelectionException.ChangedApplication; }
+
         Native.Chord(Native.VK_V);
 
         // Applications read the clipboard at different speeds. The old content is
