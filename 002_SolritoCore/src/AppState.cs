@@ -34,6 +34,10 @@ namespace Solrito.Core
     /// </summary>
     private CancellationTokenSource? polling;
     /// <summary>
+    /// Run's submission of the job it is starting, which Cancel awaits instead of sending another.
+    /// </summary>
+    private Task<JobResult>? submitting;
+    /// <summary>
     /// Token of the most recent debounced save; each SaveSoon cancels the one before it.
     /// </summary>
     private CancellationTokenSource? saving;
@@ -783,7 +787,7 @@ namespace Solrito.Core
       {
         if (work.Id == null)
         {
-          work.Id = (await api.Submit(work)).Id;
+          work.Id = (await (submitting = api.Submit(work))).Id;
           Persist();
         }
         StartPolling(work);
@@ -930,10 +934,11 @@ namespace Solrito.Core
       if (Pending is not { } work) return;
       try
       {
-        // A job not yet submitted is submitted first, so the DELETE has an Id.
+        // A job not yet submitted is submitted first, so the DELETE has an Id; while Run is
+        // submitting it (Busy), that submission is awaited rather than sent twice.
         if (work.Id == null)
         {
-          work.Id = (await api.Submit(work)).Id;
+          work.Id = (await (Busy && submitting != null ? submitting : api.Submit(work))).Id;
           Persist();
         }
         await api.Request<JobResult>($"/{ToolModes.Endpoint(work.Mode)}/{Uri.EscapeDataString(work.Id)}", HttpMethod.Delete);
@@ -1093,9 +1098,17 @@ namespace Solrito.Core
     public void Handle(Exception e)
     {
       // A 401 signs out locally and shows the panel; Account's setter resets per-account state.
+      // As in Logout, the workspace is saved first and then put away, so this account gets it
+      // back from the store at its next sign-in and another account starts without it.
       if (e is ApiException { Status: 401 })
       {
+        SaveNow();
         Account = null;
+        Pending = null;
+        documents = new();
+        FinishedWork = null;
+        Result = null;
+        SetInput(new RichDocument(""), resetUndo: true);
         Busy = false;
         Expanded = true;
         Resize?.Invoke();

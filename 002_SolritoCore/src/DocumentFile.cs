@@ -703,14 +703,15 @@ public static partial class DocumentFile
             if (block.Type == "li")
             {
                 // Entering a depth resets all deeper counters and any non-list block clears them
-                // all, so items at depths 0, 1, 1, 0 number 1., 1., 2., 2.; bullet items also
-                // advance their depth's counter.
+                // all, so items at depths 0, 1, 1, 0 number 1., 1., 2., 2.; only numbered items
+                // advance their depth's counter, so bullets before a numbered list leave it at 1.,
+                // as in the Word export.
                 int depth = Math.Clamp(block.Depth ?? 0, 0, 5);
                 for (int i = depth + 1; i < 6; i++)
                 {
                     counters[i] = 0;
                 }
-                counters[depth]++;
+                if (block.List == "ol") counters[depth]++;
                 // Hanging indent: text starts at (depth + 1) × 20 pt, the marker 16 pt earlier,
                 // and the tab stop at the indent carries text past the marker; at depth 0 the
                 // marker sits at 4 pt and text at 20 pt.

@@ -29,6 +29,16 @@ public class ExportTests
     }
 
     [Fact]
+    public void PdfNumbersAListAfterBulletsFromOne()
+    {
+        UseDejaVu();
+        RichBlock Item(string text, string list) => new(new RichRun(text)) { Type = "li", List = list, Depth = 0 };
+        var list = new RichDocument { Blocks = [Item("Apples", "ul"), Item("Pears", "ul"), Item("First", "ol"), Item("Second", "ol")] };
+        var (read, _) = DocumentFile.Read(DocumentFile.Write(list, ExportFormat.Pdf), "pdf");
+        Assert.Equal("• Apples • Pears 1. First 2. Second", SelectionSource.Canonical(read!.Text));
+    }
+
+    [Fact]
     public void DocxKeepsFormatting()
     {
         var (read, _) = DocumentFile.Read(DocumentFile.Write(Sample(), ExportFormat.Docx), "docx");

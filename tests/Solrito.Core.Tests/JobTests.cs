@@ -90,6 +90,42 @@ public class JobTests
     }
 
     [Fact]
+    public async Task StopWhileSubmittingSendsTheJobOnce()
+    {
+        await using var site = await StandIn.Start();
+        var held = new HeldSubmit(site.Handler);
+        var state = await site.SignedIn(handler: held);
+        site.Hold();
+        state.EditorChanged(new RichDocument(StandIn.Prose));
+        var run = state.Run();
+        await held.Sent.Task;
+        var cancel = state.Cancel();
+        held.Go.SetResult();
+        await run;
+        await cancel;
+        site.Release();
+        await StandIn.Done(state);
+        Assert.Equal((1, "Cancelled", null), (held.Posts, state.Status, state.Pending));
+    }
+
+    /// <summary>Holds the first job submission until Go, and counts them all.</summary>
+    sealed class HeldSubmit(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        public readonly TaskCompletionSource Sent = new(TaskCreationOptions.RunContinuationsAsynchronously), Go = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int Posts;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            if (request.Method == HttpMethod.Post && request.RequestUri!.AbsolutePath.EndsWith("/analyze") && Interlocked.Increment(ref Posts) == 1)
+            {
+                Sent.SetResult();
+                await Go.Task;
+            }
+            return await base.SendAsync(request, token);
+        }
+    }
+
+    [Fact]
     public async Task CreditRefusalKeepsTheEditor()
     {
         await using var site = await StandIn.Start();

@@ -41,9 +41,14 @@ public class SignInTests
         Assert.NotEqual(first, site.Secrets.Read("session"));
 
         // The session ended elsewhere: the next call is refused and signs this app out.
+        state.EditorChanged(new RichDocument("A draft of mine."));
         await new ApiClient(site.Secrets, site.Handler, () => site.Now).Request<EmptyResponse>("/auth/logout", HttpMethod.Post, new JsonObject());
         await state.RefreshAccount();
         Assert.Equal(("Sign in to Solrito again.", null, true), (state.Error, state.Account, state.Expanded));
         Assert.Null(site.Secrets.Read("session"));
+        // The draft is put away with the account, and comes back when it signs in again.
+        Assert.Equal("", state.Input.Text);
+        await site.SignIn(state);
+        Assert.Equal("A draft of mine.", state.Input.Text);
     }
 }

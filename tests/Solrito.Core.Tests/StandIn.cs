@@ -59,8 +59,8 @@ sealed class StandIn : IAsyncDisposable
 
     public HttpMessageHandler Handler => Server.GetTestServer().CreateHandler();
 
-    public AppState App(AppUpdate? updates = null) =>
-        new(new ApiClient(Secrets, Handler, () => Now), new EncryptedStore(Path.Combine(Folder, "drafts"), Secrets),
+    public AppState App(AppUpdate? updates = null, HttpMessageHandler? handler = null) =>
+        new(new ApiClient(Secrets, handler ?? Handler, () => Now), new EncryptedStore(Path.Combine(Folder, "drafts"), Secrets),
             uri => opened.TrySetResult(uri), updates, () => Now, (span, stop) => Delay(span, stop));
 
     /// <summary>The page the app opened in the browser.</summary>
@@ -81,10 +81,10 @@ sealed class StandIn : IAsyncDisposable
     }
 
     /// <summary>A signed-in app; paid with this many credits unless null.</summary>
-    public async Task<AppState> SignedIn(int? credits = 1000, AppUpdate? updates = null)
+    public async Task<AppState> SignedIn(int? credits = 1000, AppUpdate? updates = null, HttpMessageHandler? handler = null)
     {
         if (credits is { } count) Site.MakePaid(Server, count);
-        var state = App(updates);
+        var state = App(updates, handler);
         await SignIn(state);
         return state;
     }
