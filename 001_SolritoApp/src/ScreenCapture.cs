@@ -141,7 +141,9 @@ internal static class ScreenCapture
             if (start is not { } from) return;
             start = null;
             canvas.ReleaseMouseCapture();
-            var selection = new Rect(from, e.GetPosition(canvas));
+            // The selection is cut to the canvas, so a drag past an edge, onto a neighbouring
+            // monitor for example, keeps only the part on this screen.
+            var selection = Rect.Intersect(new Rect(from, e.GetPosition(canvas)), new Rect(0, 0, canvas.ActualWidth, canvas.ActualHeight));
             // Canvas units are scaled to screen pixels. For example, a 2560-pixel screen on a
             // canvas 1280 units wide gives a ratio of 2, so a selection at X 100 starts at pixel
             // 200.
@@ -149,11 +151,9 @@ internal static class ScreenCapture
             var rectangle = new Int32Rect(
                 (int)Math.Clamp(selection.X * ratio, 0, bounds.Width - 1),
                 (int)Math.Clamp(selection.Y * (bounds.Height / canvas.ActualHeight), 0, bounds.Height - 1),
-                (int)(selection.Width * ratio + Math.Min(0, selection.X * ratio)),
-                (int)(selection.Height * (bounds.Height / canvas.ActualHeight) + Math.Min(0, selection.Y * (bounds.Height / canvas.ActualHeight))));
-            // X and Y are already clamped into the bitmap, and the width and height above lose the
-            // part dragged past the left or top edge; these lines trim them so the crop never runs
-            // past the right or bottom edge.
+                (int)(selection.Width * ratio), (int)(selection.Height * (bounds.Height / canvas.ActualHeight)));
+            // X and Y are already clamped into the bitmap, and these lines trim the width and
+            // height so the crop never runs past the right or bottom edge.
             rectangle.Width = Math.Min(rectangle.Width, bounds.Width - rectangle.X);
             rectangle.Height = Math.Min(rectangle.Height, bounds.Height - rectangle.Y);
             // A selection narrower or shorter than 8 pixels is dropped. The hint is shown again
