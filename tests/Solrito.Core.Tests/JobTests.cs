@@ -1,4 +1,5 @@
 using Solrito.Core;
+using Nito.AsyncEx;
 
 namespace Solrito.Core.Tests;
 
@@ -89,8 +90,12 @@ public class JobTests
         Assert.Equal("Process stopped", Assert.Single(state.History).Work.Title);
     }
 
+    /// <summary>
+    /// Run and Cancel both wait on the one submission; on one thread, as on the App's dispatcher,
+    /// their continuations take turns.
+    /// </summary>
     [Fact]
-    public async Task StopWhileSubmittingSendsTheJobOnce()
+    public void StopWhileSubmittingSendsTheJobOnce() => AsyncContext.Run(async () =>
     {
         await using var site = await StandIn.Start();
         var held = new HeldSubmit(site.Handler);
@@ -106,7 +111,7 @@ public class JobTests
         site.Release();
         await StandIn.Done(state);
         Assert.Equal((1, "Cancelled", null), (held.Posts, state.Status, state.Pending));
-    }
+    });
 
     /// <summary>Holds the first job submission until Go, and counts them all.</summary>
     sealed class HeldSubmit(HttpMessageHandler inner) : DelegatingHandler(inner)
