@@ -277,10 +277,15 @@ internal static partial class SelectedText
             await Task.Delay(20);
 
         // Modifiers still held, or focus moved during the wait, end the replacement before the
-        // paste and put the user's clipboard back; held modifiers are reported like a failed
-        // clipboard write.
-        if (Native.ModifiersDown) { Restore(saved); throw SelectionException.SelectionChanged; }
-        if (Native.GetForegroundWindow() != source.Window) { Restore(saved); throw SelectionException.ChangedApplication; }
+        // paste; the user's clipboard is put back under the same rule as after a paste. Held
+        // modifiers are reported like a failed clipboard write.
+        var stopped = Native.ModifiersDown ? SelectionException.SelectionChanged
+            : Native.GetForegroundWindow() != source.Window ? SelectionException.ChangedApplication : null;
+        if (stopped != null)
+        {
+            if (Native.GetClipboardSequenceNumber() == written) Restore(saved);
+            throw stopped;
+        }
 
         Native.Chord(Native.VK_V);
 
