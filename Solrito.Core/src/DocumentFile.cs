@@ -536,29 +536,29 @@ public static partial class DocumentFile
                 var paragraph = new Paragraph(properties);
                 foreach (var source in block.Runs)
                 {
-                    var properties2 = new RunProperties();
-                    if (source.Bold == true) properties2.Append(new Bold());
-                    if (source.Italic == true) properties2.Append(new Italic());
-                    if (source.Strike == true) properties2.Append(new Strike());
+                    var runProperties = new RunProperties();
+                    if (source.Bold == true) runProperties.Append(new Bold());
+                    if (source.Italic == true) runProperties.Append(new Italic());
+                    if (source.Strike == true) runProperties.Append(new Strike());
                     // Colours are held as #rrggbb; dropping the '#' and upper-casing gives Word's
                     // form, so #ff8800 becomes FF8800.
                     if (source.Color is not null)
                     {
-                        properties2.Append(new DocumentFormat.OpenXml.Wordprocessing.Color
+                        runProperties.Append(new DocumentFormat.OpenXml.Wordprocessing.Color
                         {
                             Val = source.Color[1..].ToUpperInvariant(),
                         });
                     }
-                    if (source.Underline == true) properties2.Append(
+                    if (source.Underline == true) runProperties.Append(
                         new Underline { Val = UnderlineValues.Single });
                     // Highlights are written as clear shading with the colour as fill, which
                     // accepts any hex value, and the reader's shading branch imports them back.
-                    if (source.Highlight is not null) properties2.Append(new Shading
+                    if (source.Highlight is not null) runProperties.Append(new Shading
                     {
                         Val = ShadingPatternValues.Clear, Color = "auto",
                         Fill = source.Highlight[1..].ToUpperInvariant(),
                     });
-                    var run = new Run(properties2);
+                    var run = new Run(runProperties);
                     // Newlines inside a run become Break elements between the pieces and empty
                     // pieces add no Text, so "a\n\nb" gives a, break, break, b; Preserve keeps
                     // leading and trailing spaces.

@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 namespace Solrito.Core;
-public static partial class LocalNames
+public static partial class WordPatterns
 {
     // A word of letters with their combining marks, joined by apostrophes or hyphens.
     [GeneratedRegex(@"\p{L}[\p{L}\p{M}]*(?:['’ʼ-]\p{L}[\p{L}\p{M}]*)*")]
