@@ -457,7 +457,7 @@ internal sealed class EditorWindow : Window
             var showOriginal = state.ShowOriginal || !state.HasRewrite;
             // Humanize jobs dim the page under a step overlay, while detect jobs get the inline
             // card instead.
-            var translating = state.Busy && state.Pending?.Mode == ToolMode.Humanizer;
+            var humanizing = state.Busy && state.Pending?.Mode == ToolMode.Humanizer;
             title.Text = L10n.Tr(state.Mode.Title());
             // The key includes idle, so the language menu is rebuilt, enabled or disabled, each
             // time a job starts or ends.
@@ -528,11 +528,11 @@ internal sealed class EditorWindow : Window
             clear.IsEnabled = idle && !state.Input.IsEmpty;
             // The document stays on screen while the model works, but it steps
             // back: what is being worked out is not a second blank document.
-            writing.Opacity = translating ? 0.16 : 1;
+            writing.Opacity = humanizing ? 0.16 : 1;
             writing.IsHitTestVisible = idle;
             // The overlay key holds status, job id and reported progress, so the step list is
             // rebuilt whenever any of them moves.
-            overlay.Set(translating ? "o" + state.Status + state.Pending!.Id + state.Result?.Progress : null,
+            overlay.Set(humanizing ? "o" + state.Status + state.Pending!.Id + state.Result?.Progress : null,
                 () => Progress());
             // Detect jobs show a card with the activity title and status instead of dimming the
             // page, and the card is keyed by status.

@@ -256,11 +256,11 @@ internal sealed class HistoryWindow : Window
     UIElement Detail(HistoryEntry entry)
     {
         // Rewritten can be null; then only the original is shown and no view toggle is offered.
-        var showResult = entry.Rewritten;
-        var document = showOriginal || showResult == null ? entry.Work.Document : showResult;
+        var rewritten = entry.Rewritten;
+        var document = showOriginal || rewritten == null ? entry.Work.Document : rewritten;
         var editor = new RichEditor(false);
         editor.Load(document, true);
-        Named(editor, L10n.Tr(showOriginal || showResult == null ? "Original" : "Result"), false);
+        Named(editor, L10n.Tr(showOriginal || rewritten == null ? "Original" : "Result"), false);
         // Merging Theme.Palette(false) into the border's resources makes the editor inside take
         // its brushes from that palette on the fixed white background, whatever the window theme.
         var textArea = Res(new Border { Child = editor, CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1), Background = Brushes.White, Padding = new Thickness(2) }, BorderBrushProperty, "Line");
@@ -276,8 +276,8 @@ internal sealed class HistoryWindow : Window
             Refresh();
         }, true, copied ? "\uE73E" : "\uE8C8");
         var notices = new List<UIElement>();
-        var saveError = entry.Work.Result.Error;
-        if (saveError != null) notices.Add(Text(L10n.Tr(saveError), 12, "Danger", null, true));
+        var error = entry.Work.Result.Error;
+        if (error != null) notices.Add(Text(L10n.Tr(error), 12, "Danger", null, true));
         // The length notice counts the original text, so a 49-word detector check shows it even
         // when the result is viewed.
         if (entry.Work.Mode == ToolMode.Detector && WordCount.Detector(entry.Work.Document.Text) < 50)
@@ -290,7 +290,7 @@ internal sealed class HistoryWindow : Window
             notices.Add(Notices.Signal(assessment, true));
         // The word count is taken from the shown document, so it changes when the view is toggled.
         notices.Add(Spread(Muted(L10n.Number(WordCount.Detector(document.Text)) + " " + L10n.Tr("words")), copy));
-        var top = Column(14, Spread(Column(5, Text(L10n.Tr(ToolModes.Title(entry.Work.Mode)), 20, "Ink", FontWeights.SemiBold, true), Muted(entry.SavedAt.LocalDateTime.ToString("d MMMM yyyy, HH:mm", L10n.Culture))), statusMark), showResult == null ? null : Segments(L10n.Tr("Text view"), [("o", L10n.Tr("Original")), ("r", L10n.Tr("Result"))], showOriginal ? "o" : "r", id =>
+        var top = Column(14, Spread(Column(5, Text(L10n.Tr(ToolModes.Title(entry.Work.Mode)), 20, "Ink", FontWeights.SemiBold, true), Muted(entry.SavedAt.LocalDateTime.ToString("d MMMM yyyy, HH:mm", L10n.Culture))), statusMark), rewritten == null ? null : Segments(L10n.Tr("Text view"), [("o", L10n.Tr("Original")), ("r", L10n.Tr("Result"))], showOriginal ? "o" : "r", id =>
         {
             showOriginal = id == "o";
             copied = false;

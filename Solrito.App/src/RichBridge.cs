@@ -195,9 +195,9 @@ internal static class RichBridge
     /// </summary>
     public static RichDocument Read(FlowDocument flow, bool headings = true)
     {
-        // Filled by the local function Main in document order.
+        // Filled by the local function Walk in document order.
         var blocks = new List<RichBlock>();
-        Main(flow.Blocks, null, 0);
+        Walk(flow.Blocks, null, 0);
         // Blocks that contain only whitespace are dropped. If none are left, the result is the
         // same single empty-text document the editor starts with.
         blocks.RemoveAll(b => b.Plain.Trim().Length == 0);
@@ -205,7 +205,7 @@ internal static class RichBridge
 
         // list is null outside lists and is "ol" or "ul" inside them; depth counts how far the
         // list is nested.
-        void Main(IEnumerable<Block> source, string? list, int depth)
+        void Walk(IEnumerable<Block> source, string? list, int depth)
         {
             foreach (var block in source)
             {
@@ -242,23 +242,23 @@ internal static class RichBridge
                         Inlines(paragraph.Inlines, mapped, paragraph, mapped.Type[0] == 'h');
                         blocks.Add(mapped);
                         break;
-                    case List list2:
+                    case List nested:
                         // Lettered and roman markers count as ordered; every other marker is read
                         // as unordered.
-                        var type = list2.MarkerStyle is TextMarkerStyle.Decimal or TextMarkerStyle.LowerLatin
+                        var type = nested.MarkerStyle is TextMarkerStyle.Decimal or TextMarkerStyle.LowerLatin
                             or TextMarkerStyle.UpperLatin or TextMarkerStyle.LowerRoman or TextMarkerStyle.UpperRoman
                             ? "ol" : "ul";
                         // Items of a top-level list get depth 0, and each nested list adds 1, e.g.
                         // a list inside a list inside a list gives depth 2.
-                        foreach (var item in list2.ListItems) Main(item.Blocks, type, list is null ? 0 : depth + 1);
+                        foreach (var item in nested.ListItems) Walk(item.Blocks, type, list is null ? 0 : depth + 1);
                         break;
                     // Sections are transparent and keep the current list context.
-                    case Section section: Main(section.Blocks, list, depth); break;
+                    case Section section: Walk(section.Blocks, list, depth); break;
                     case Table table:
                         // Tables are flattened: the blocks of each cell are read in row order as
                         // top-level blocks outside any list.
                         foreach (var cell in table.RowGroups.SelectMany(g => g.Rows).SelectMany(r => r.Cells))
-                            Main(cell.Blocks, null, 0);
+                            Walk(cell.Blocks, null, 0);
                         break;
                 }
             }

@@ -194,13 +194,13 @@ internal static class ScreenCapture
             // MaxImageDimension on its longest side. For example, 800x600 becomes 1600x1200 if
             // 1600 is within that limit.
             var scale = Math.Min(Math.Min(decoder.PixelWidth, decoder.PixelHeight) < 1200 ? 2 : 1, Windows.Media.Ocr.OcrEngine.MaxImageDimension / (double)longestSide);
-            var crop = new Windows.Graphics.Imaging.BitmapTransform
+            var transform = new Windows.Graphics.Imaging.BitmapTransform
             {
                 ScaledWidth = Math.Max(1, (uint)(decoder.PixelWidth * scale)),
                 ScaledHeight = Math.Max(1, (uint)(decoder.PixelHeight * scale)),
                 InterpolationMode = Windows.Graphics.Imaging.BitmapInterpolationMode.Cubic
             };
-            bitmap = await decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, crop, Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
+            bitmap = await decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform, Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
         }
         catch (Solrito.Core.UserMessageException) { throw; }
         catch (Exception)

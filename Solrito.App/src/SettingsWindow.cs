@@ -540,7 +540,7 @@ sealed class SettingsWindow : Window
     /// shows "1,200 / 5,000" or the local format, plus a progress bar.
     /// </summary>
     private static UIElement Usage(string title, int used, int? limit) => Ui.Column(9,
-        Pair(L10n.Tr(title), L10n.Number(used) + " / " + (limit is { } limit2 ? L10n.Number(limit2) : "∞")),
+        Pair(L10n.Tr(title), L10n.Number(used) + " / " + (limit is { } value ? L10n.Number(value) : "∞")),
         limit is > 0 ? Ui.Progress(used, limit.Value, L10n.Tr(title)) : null);
 
     /// <summary>

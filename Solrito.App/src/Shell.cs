@@ -193,11 +193,11 @@ internal sealed class Shell
             // pixels inside it must fall within that monitor's work area, or the default is kept.
             // This drops anchors left behind on a monitor that was removed or rearranged.
             var remembered = Native.MonitorAt(saved[0] - 20, saved[1] - 20);
-            var (ru, rw, rscale) = Native.MonitorOf(remembered);
-            if (saved[0] - 20 >= rw.Left && saved[0] - 20 <= rw.Right && saved[1] - 20 >= rw.Top && saved[1] - 20 <= rw.Bottom)
+            var (rect, work, rememberedScale) = Native.MonitorOf(remembered);
+            if (saved[0] - 20 >= work.Left && saved[0] - 20 <= work.Right && saved[1] - 20 >= work.Top && saved[1] - 20 <= work.Bottom)
             {
-                screen = new PanelRect(ru.Left, ru.Top, ru.Width, ru.Height);
-                scale = rscale;
+                screen = new PanelRect(rect.Left, rect.Top, rect.Width, rect.Height);
+                scale = rememberedScale;
                 anchorX = saved[0];
                 anchorY = saved[1];
             }
@@ -737,8 +737,8 @@ internal sealed class Shell
             if (action == null) { Native.SetForegroundWindow(window); return; }
             // The source window and its process are recorded so the result can later replace the
             // original selection there.
-            int destination = Native.ProcessOf(window);
-            var source = new SelectionSource(window, destination, SelectedText.ApplicationName(destination), text);
+            int processId = Native.ProcessOf(window);
+            var source = new SelectionSource(window, processId, SelectedText.ApplicationName(processId), text);
             // If the state refuses the import, nothing is shown or run.
             if (!State.ImportSelection(text, action.Value, source)) return;
             Show();

@@ -16,7 +16,6 @@ using Solrito.Core;
 
 sealed partial class StylePage(AppState state)
 {
-    AppState go = state;
     /// <summary>
     /// Examples kept in insertion order; each Remove button deletes by the position it had when the
     /// list was drawn.
@@ -41,23 +40,23 @@ sealed partial class StylePage(AppState state)
     bool polling;
     /// <summary>
     /// Changed only by Redraw. It makes Key differ after edits to samples, language or notice,
-    /// which Json.Write(go.StylePage) alone would not show.
+    /// which Json.Write(state.StylePage) alone would not show.
     /// </summary>
     int version;
     /// <summary>
     /// True when any profile is in the "building" state. Locked then disables the whole builder
     /// form and makes Create return at once.
     /// </summary>
-    bool Building => go.StylePage.Any(p => p.State == "building");
+    bool Building => state.StylePage.Any(p => p.State == "building");
     bool Locked => submitting || Building;
-    public string Key => version + "|" + go.StyleIncluded + "|" + Json.Write(go.StylePage);
+    public string Key => version + "|" + state.StyleIncluded + "|" + Json.Write(state.StylePage);
 
     void Redraw()
     {
         version++;
         // Sets the state's current error to the value it already has. This is the only way shown
         // for the page to ask for a new Build after a local change.
-        go.SetError(go.Error);
+        state.SetError(state.Error);
     }
 
     [SuppressMessage("Style", "VSTHRD100:Avoid async void methods", Justification = "Top-level event and resume handler.")]
@@ -65,7 +64,7 @@ sealed partial class StylePage(AppState state)
     {
         // The refresh always runs, even when a loop is already running, so reopening the page
         // updates it at once.
-        await go.RefreshStylePage();
+        await state.RefreshStylePage();
         if (polling)
         {
             return;
@@ -75,10 +74,10 @@ sealed partial class StylePage(AppState state)
         {
             // Checked after each refresh, so the loop ends right after the refresh in which no
             // profile is still "building", or once settings are no longer presented.
-            while (Building && go.SettingsPresented)
+            while (Building && state.SettingsPresented)
             {
                 await Task.Delay(2200);
-                await go.RefreshStylePage();
+                await state.RefreshStylePage();
             }
         }
         finally
@@ -94,18 +93,18 @@ sealed partial class StylePage(AppState state)
         var cards = new List<UIElement>();
         // Shown when the plan lacks the feature; the same flag keeps the Create button disabled in
         // Builder.
-        if (!go.StyleIncluded)
+        if (!state.StyleIncluded)
         {
             cards.Add(Ui.Card(Ui.Spread(
                 Ui.Row(10, Ui.Symbol("\uE946", 16, "Ink"), Wrapped(L10n.Tr("My style is part of the Individual and Professional plans."), 300)),
-                Ui.Button(L10n.Tr("See plans"), () => go.OpenSite("/billing"))), 14, "Soft", 12));
+                Ui.Button(L10n.Tr("See plans"), () => state.OpenSite("/billing"))), 14, "Soft", 12));
         }
         if (notice.Length > 0)
         {
             cards.Add(Ui.Card(Ui.Id(Ui.Text(L10n.Tr(notice), 13, "Ink", wrap: true), "StyleNotice"), 12, "Soft", 10));
         }
-        // Profile cards appear in the order of go.StylePage, above the builder form.
-        cards.AddRange(go.StylePage.Select(Card));
+        // Profile cards appear in the order of state.StylePage, above the builder form.
+        cards.AddRange(state.StylePage.Select(Card));
         cards.Add(Builder());
         return Ui.Column(22, [.. cards]);
     }
@@ -235,8 +234,8 @@ sealed partial class StylePage(AppState state)
         {
             // Approval is offered only in "review", and "ready" opens the rewrite tool. Other
             // states get no primary action, only Delete.
-            var action = p.State == "review" ? Ui.Id(Ui.Button(L10n.Tr("This sounds like me"), () => Do(() => go.ApproveStyle(p), "Your style is ready. Select it in the Humanizer."), true), "ApproveStyle")
-                : p.State == "ready" ? Ui.Button(L10n.Tr("Open Humanizer"), () => go.Choose(ToolMode.Humanizer), true) : null;
+            var action = p.State == "review" ? Ui.Id(Ui.Button(L10n.Tr("This sounds like me"), () => Do(() => state.ApproveStyle(p), "Your style is ready. Select it in the Humanizer."), true), "ApproveStyle")
+                : p.State == "ready" ? Ui.Button(L10n.Tr("Open Humanizer"), () => state.Choose(ToolMode.Humanizer), true) : null;
             if (action != null)
             {
                 actions.Children.Add(action);
@@ -245,7 +244,7 @@ sealed partial class StylePage(AppState state)
         // Declared before it is assigned so that the click lambda can pass the button itself to
         // Ui.Confirm.
         Button? delete = null;
-        delete = Ui.Button(L10n.Tr("Delete this style"), () => Ui.Confirm(delete!, L10n.Tr("Delete this style guide and its evidence excerpts?"), L10n.Tr("Delete this style"), () => Do(() => go.DeleteStyle(p), "Style deleted.")), false);
+        delete = Ui.Button(L10n.Tr("Delete this style"), () => Ui.Confirm(delete!, L10n.Tr("Delete this style guide and its evidence excerpts?"), L10n.Tr("Delete this style"), () => Do(() => state.DeleteStyle(p), "Style deleted.")), false);
         children.Add(Ui.Spread(actions, delete));
         return Ui.Card(Ui.Column(14, [.. children]), 18, "Surface", 12, "Line");
     }
@@ -261,10 +260,10 @@ sealed partial class StylePage(AppState state)
         }
         // An empty language code means the fact is shown for every profile. A code such as "en" or
         // "uk" shows it only when it equals the profile's Language.
-        foreach (var (key, label, p) in new[] { ("contraction", "Contractions", "en"), ("dash", "Dashes", ""), ("semicolon", "Semicolons", ""), ("exclamation", "Exclamation marks", ""), ("question", "Questions", ""), ("particle", "Colloquial particles", "uk") })
+        foreach (var (key, label, code) in new[] { ("contraction", "Contractions", "en"), ("dash", "Dashes", ""), ("semicolon", "Semicolons", ""), ("exclamation", "Exclamation marks", ""), ("question", "Questions", ""), ("particle", "Colloquial particles", "uk") })
         {
             // A key with no level is skipped.
-            if (guide.Level(key) is { } level && (p.Length == 0 || p == language))
+            if (guide.Level(key) is { } level && (code.Length == 0 || code == language))
             {
                 yield return L10n.Tr(label) + ": " + L10n.Tr(level);
             }
@@ -342,11 +341,11 @@ sealed partial class StylePage(AppState state)
         var create = Ui.Id(Ui.Button(L10n.Tr("Create my style"), () => Create(), true), "CreateStyle");
         // Enabled only with both consent and the plan feature. The Click handler below re-checks
         // the same condition without a Redraw.
-        create.IsEnabled = consent && go.StyleIncluded;
+        create.IsEnabled = consent && state.StyleIncluded;
         agree.Click += (_, _) =>
         {
             consent = agree.IsChecked == true;
-            create.IsEnabled = consent && go.StyleIncluded;
+            create.IsEnabled = consent && state.StyleIncluded;
         };
         var words = StyleSamples.Words(loaded);
         // The 1,200-word threshold appears again in the progress bar and in the notice set by
@@ -356,7 +355,7 @@ sealed partial class StylePage(AppState state)
         progressCount.Inlines.Add(total);
         progressCount.Inlines.Add(L10n.Tr("words to start, across at least 3 texts"));
         Ui.Res(progressCount, TextBlock.ForegroundProperty, "Ink");
-        var privacy = Ui.Plain(Ui.Text(L10n.Tr("Privacy policy"), 12, "Ink", FontWeights.Medium, true), L10n.Tr("Privacy policy"), () => go.OpenSite("/privacy"), 30);
+        var privacy = Ui.Plain(Ui.Text(L10n.Tr("Privacy policy"), 12, "Ink", FontWeights.Medium, true), L10n.Tr("Privacy policy"), () => state.OpenSite("/privacy"), 30);
         privacy.HorizontalAlignment = HorizontalAlignment.Left;
         privacy.Padding = new Thickness(8, 0, 8, 0);
         privacy.Margin = new Thickness(-8, 0, 0, 0);
@@ -481,7 +480,7 @@ sealed partial class StylePage(AppState state)
         Redraw();
         try
         {
-            await go.CreateStyle(language, loaded, consent);
+            await state.CreateStyle(language, loaded, consent);
             // Examples and consent are cleared only after success; after a failure they stay for a
             // retry.
             samples.Clear();
@@ -515,6 +514,6 @@ sealed partial class StylePage(AppState state)
             notice = error is ApiException ? error.Message : "The request could not be completed.";
         }
         Redraw();
-        await go.RefreshStylePage();
+        await state.RefreshStylePage();
     }
 }
