@@ -419,8 +419,8 @@ internal sealed class EditorWindow : Window
         page.Children.Add(draft);
         var overlay = new Slot();
         page.Children.Add(overlay);
-        var page_card = new Border { Child = page, CornerRadius = new(12), BorderThickness = new(1), Background = Brushes.White };
-        var pages = Ui.Res<Border>(page_card, Border.BorderBrushProperty, "Line");
+        var pages = Ui.Res<Border>(new Border { Child = page, CornerRadius = new(12), BorderThickness = new(1), Background = Brushes.White },
+            Border.BorderBrushProperty, "Line");
         // The page is clipped to the card's rounded corners.
         page.SizeChanged += (_, _) => page.Clip = new RectangleGeometry(
             new Rect(0, 0, page.ActualWidth, page.ActualHeight), 11, 11);

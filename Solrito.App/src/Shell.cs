@@ -248,7 +248,7 @@ internal sealed class Shell
         // becomes visible. PlaceToolbar runs again after Show so the position also applies to the
         // shown window.
         if (!placed) { Native.Handle(Toolbar); PlaceToolbar(); }
-        if (!(Toolbar as UIElement).IsVisible) Toolbar.Show();
+        if (!Toolbar.IsVisible) Toolbar.Show();
         PlaceToolbar();
         Resize();
     }
@@ -329,7 +329,7 @@ internal sealed class Shell
             Editor.Closing += (_, e) => { if (!quitting) { e.Cancel = true; State.Collapse(); } };
         }
         bool first = !Editor.IsVisible;
-        if (!(Toolbar as UIElement).IsVisible) { Toolbar.Show(); PlaceToolbar(); }
+        if (!Toolbar.IsVisible) { Toolbar.Show(); PlaceToolbar(); }
         // The editor is repositioned before Show and again after it, so the first appearance has
         // the right size once the window exists.
         if (first || accountShown != (State.Account != null && State.AppIncluded)) PositionEditor();
@@ -375,7 +375,7 @@ internal sealed class Shell
         State.Expanded = false;
         Editor?.Hide();
         State.SettingsPresented = true;
-        if (!(Toolbar as UIElement).IsVisible) Toolbar.Show();
+        if (!Toolbar.IsVisible) Toolbar.Show();
         Present(Settings, Prefs.Current.SettingsSize, 840, 720);
     }
 
@@ -401,7 +401,7 @@ internal sealed class Shell
         State.Expanded = false;
         Editor?.Hide();
         State.HistoryPresented = true;
-        if (!(Toolbar as UIElement).IsVisible) Toolbar.Show();
+        if (!Toolbar.IsVisible) Toolbar.Show();
         Present(History, Prefs.Current.HistorySize, 880, 650);
     }
 
@@ -475,8 +475,8 @@ internal sealed class Shell
         // The tip shows only for a pending task while the toolbar is visible, the editor is not
         // focused, neither settings nor history is visible and no stop dialog is open.
         if (State.Pending == null || Editor?.IsActive == true ||
-            !(Toolbar as UIElement).IsVisible ||
-            (Settings as UIElement)?.IsVisible == true || (History as UIElement)?.IsVisible == true || confirmingStop)
+            !Toolbar.IsVisible ||
+            Settings?.IsVisible == true || History?.IsVisible == true || confirmingStop)
             return;
         ToolbarTip(State.Pending.Mode);
     }
@@ -522,7 +522,7 @@ internal sealed class Shell
         completionUnread = true;
         UpdateTray();
         if (confirmingStop) return;
-        if (hidden || !(Toolbar as UIElement).IsVisible) { TrayTip(); return; }
+        if (hidden || !Toolbar.IsVisible) { TrayTip(); return; }
         // If the user is already looking at this tool's editor, the result counts as seen at once
         // and no tip is shown.
         if (Editor is { IsActive: true } && Editor.IsVisible && State.Mode == work.Mode)

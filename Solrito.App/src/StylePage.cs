@@ -395,10 +395,9 @@ sealed partial class StylePage(AppState state)
     bool Add(string text, string name)
     {
         var value = text.Trim();
-        var active = value;
         var previous = new List<string>();
         previous.AddRange(samples.Select(s => s.Text));
-        var refuse = StyleSamples.Refusal(active, previous);
+        var refuse = StyleSamples.Refusal(value, previous);
         if (refuse != null)
         {
             notice = refuse;

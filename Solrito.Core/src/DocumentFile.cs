@@ -599,7 +599,7 @@ public static partial class DocumentFile
     /// </summary>
     internal static DocumentFormat.OpenXml.Wordprocessing.AbstractNum ListDefinition(int id, bool ordered)
     {
-        var levels = Enumerable.Range(0, 6).Select(i => (DocumentFormat.OpenXml.OpenXmlElement)new Level(
+        var levels = Enumerable.Range(0, 6).Select(i => new Level(
             new StartNumberingValue { Val = 1 },
             new NumberingFormat { Val = ordered ? NumberFormatValues.Decimal : NumberFormatValues.Bullet },
             new LevelText { Val = ordered ? "%" + (i + 1) + "." : "•" },

@@ -107,7 +107,7 @@ public static class HistoryArchive
         // A result whose id is already stored is not re-added, so the older row keeps its original
         // SavedAt; non-terminal work still passes through Retained, which prunes expired rows.
         var existing = work.Result.Terminal && !entries.Any(e => e.Id == entry.Id)
-            ? (IReadOnlyCollection<HistoryEntry>)new[] { entry }.Concat(entries).ToArray()
+            ? new[] { entry }.Concat(entries).ToArray()
             : entries;
         return Retained(existing, now);
     }
