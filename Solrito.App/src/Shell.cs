@@ -288,7 +288,7 @@ internal sealed class Shell
         // otherwise. accountShown records which one was used so PresentEditor repositions only
         // when this changes.
         accountShown = State.Account != null && State.AppIncluded;
-        Move(Editor, Solrito.Core.PanelPlacement.Attached(Bar(), 680 * scale, (accountShown ? 620 : 370) * scale, screen, scale));
+        Move(Editor, Solrito.Core.PanelPlacement.Attached(Bar(), EditorWindow.FullWidth * scale, (accountShown ? EditorWindow.FullHeight : EditorWindow.ShortHeight) * scale, screen, scale));
     }
 
     private void PositionAttached()
@@ -491,7 +491,7 @@ internal sealed class Shell
         // The tip is laid out first so ActualHeight is known. Its width is fixed at 260 scaled
         // pixels.
         double width = 260 * scale, height = Tip.ActualHeight * scale;
-        double piece = ToolbarMetrics.ToolCenter(mode == ToolMode.Humanizer ? 1 : 0) * 0.45;
+        double piece = ToolbarMetrics.ToolCenter(mode == ToolMode.Humanizer ? 1 : 0) * ToolbarMetrics.Scale;
         // The tip is centered on the tool's position, then clamped 8 scaled pixels inside the
         // monitor's edges. The outer Max means the left edge wins on a very narrow screen.
         double left = Math.Max(screen.Left + 8 * scale, Math.Min(bar.Left + piece * scale - width / 2, screen.Right - width - 8 * scale));

@@ -350,7 +350,7 @@ sealed partial class StylePage(AppState state)
         var words = StyleSamples.Words(loaded);
         // The 1,200-word threshold appears again in the progress bar and in the notice set by
         // Create.
-        var total = new System.Windows.Documents.Run(L10n.Number(1200) + "  ") { FontSize = 22, FontWeight = FontWeights.SemiBold };
+        var total = new System.Windows.Documents.Run(L10n.Number(StyleSamples.MinimumWords) + "  ") { FontSize = 22, FontWeight = FontWeights.SemiBold };
         var progressCount = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         progressCount.Inlines.Add(total);
         progressCount.Inlines.Add(L10n.Tr("words to start, across at least 3 texts"));
@@ -377,7 +377,7 @@ sealed partial class StylePage(AppState state)
             pasteBorder,
             Ui.Spread(Ui.Muted(L10n.Tr("At least 100 words per example."), 12), Ui.Id(Ui.Button(L10n.Tr("Add example"), () => { AddPasted(); Redraw(); }), "AddExample")),
             samples.Count > 0 ? list : null,
-            Ui.Column(6, Ui.Spread(Ui.Muted(L10n.Number(words) + " / " + L10n.Number(1200) + " " + L10n.Tr("words"), 12), Ui.Muted(samples.Count + " / " + 3 + " " + L10n.Tr("examples"), 12)), Ui.Progress(words, 1200, L10n.Tr("Example word count"))),
+            Ui.Column(6, Ui.Spread(Ui.Muted(L10n.Number(words) + " / " + L10n.Number(StyleSamples.MinimumWords) + " " + L10n.Tr("words"), 12), Ui.Muted(samples.Count + " / " + StyleSamples.MinimumCount + " " + L10n.Tr("examples"), 12)), Ui.Progress(words, StyleSamples.MinimumWords, L10n.Tr("Example word count"))),
             agree,
             Ui.Column(4, Ui.Muted(L10n.Tr("Raw examples are encrypted during analysis and removed when it finishes. Your style guide and up to ten short sentences from your examples remain until you delete them; they are sent to the AI provider with rewrites that use this style."), 12), privacy),
             Ui.Row(12, create, storage));

@@ -205,7 +205,7 @@ namespace Solrito.Core
         // example, a 30-word humanizer text is checked as Check(Mode, 0).
         var counts = Mode == ToolMode.Detector
           ? words >= 5
-          : words >= 50 && (words <= HumanizerLimits.Maximum(Language) || credits.Check(Mode, words).Short);
+          : words >= HumanizerLimits.Minimum && (words <= HumanizerLimits.Maximum(Language) || credits.Check(Mode, words).Short);
         return credits.Check(Mode, counts ? words : 0);
       }
     }

@@ -62,9 +62,9 @@ public sealed partial class RichDocument
         // Whole-document limits are checked first: version 1, 1–400 blocks, at most 2048 runs in
         // total, and at most 24,000 characters of run text. The loop below stops at the first
         // block that fails.
-        bool valid = Version == 1 && Blocks.Count is >= 1 and <= 400 &&
-            Blocks.Sum(b => b.Runs.Count) <= 2048 &&
-            Blocks.Sum(b => b.Runs.Sum(r => r.Text.Length)) <= 24_000;
+        bool valid = Version == 1 && Blocks.Count is >= 1 and <= DocumentLimits.Blocks &&
+            Blocks.Sum(b => b.Runs.Count) <= DocumentLimits.Runs &&
+            Blocks.Sum(b => b.Runs.Sum(r => r.Text.Length)) <= DocumentLimits.Characters;
         foreach (var block in Blocks)
         {
             if (!valid) break;
