@@ -625,7 +625,7 @@ namespace Solrito.Core
     }
 
     /* Explicit write-back: only the word range the source reported,
-       through its still-open selection (R56) — never the whole app. */
+       through its still-open selection — never the whole app. */
     public async Task ReplaceInSource()
     {
       // SelectionSource is cleared only on success, so a failed write-back can be retried.
