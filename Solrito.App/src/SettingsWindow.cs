@@ -159,8 +159,8 @@ sealed class SettingsWindow : Window
     };
     static string Symbol(SettingsPane p) => p switch
     {
-        SettingsPane.General => "\uE9E9"
-        , SettingsPane.Account => "\uE77B",
+        SettingsPane.General => "\uE9E9",
+        SettingsPane.Account => "\uE77B",
         SettingsPane.MyStyle => "\uE70F",
         SettingsPane.Privacy => "\uE72E",
         _ => "\uE946",
@@ -232,8 +232,7 @@ sealed class SettingsWindow : Window
             Ui.Muted(L10n.Tr("Settings")))), 18, 18, 18, 18);
         DockPanel.SetDock(brand, Dock.Top);
         dock.Children.Add(brand);
-        var links = Ui.Column(5)
-        ;
+        var links = Ui.Column(5);
         links.Margin = new(12, 0, 12, 0);
         foreach (var pane in Enum.GetValues<SettingsPane>())
         {
@@ -454,8 +453,8 @@ sealed class SettingsWindow : Window
             preview.Children.Add(chrome);
             var button = new Button
             {
-                Content = Ui.Column(10, preview, Ui.Spread(Ui.Text(L10n.Tr(name), 12, "Ink", FontWeights.SemiBold, wrap: true), Ui.Symbol(on ? "\uEC61" : "\uECCA", 15, on ? "Ink" : "Muted")))
-                , Padding = new(10), Margin = new(6, 0, 6, 0), HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Content = Ui.Column(10, preview, Ui.Spread(Ui.Text(L10n.Tr(name), 12, "Ink", FontWeights.SemiBold, wrap: true), Ui.Symbol(on ? "\uEC61" : "\uECCA", 15, on ? "Ink" : "Muted"))),
+                Padding = new(10), Margin = new(6, 0, 6, 0), HorizontalContentAlignment = HorizontalAlignment.Stretch,
             };
             button.SetResourceReference(StyleProperty, "Plain");
             var card = Ui.Card(button, 0, "Surface");
