@@ -196,7 +196,7 @@ sealed class SettingsWindow : Window
         {
             SettingsPane.General => Prefs.Current.Theme + Prefs.Current.Hotkey + Prefs.Current.SelectionAction,
             SettingsPane.Account => account + state.Busy,
-            SettingsPane.MyStyle => (state.Account == null ? "none" + state.Busy : style.Key).ToString(),
+            SettingsPane.MyStyle => state.Account == null ? "none" + state.Busy : style.Key,
             SettingsPane.Privacy => account.Length + state.Pending?.Key + state.Capturing,
             _ => state.Update?.Version + state.CheckingUpdate + state.UpdateLookup + state.UpdatePhase,
         }}";
